@@ -1,18 +1,22 @@
 using System;
+using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
 using Xunit;
 
 public class ProductWindowTests : IClassFixture<LocalShop>
 {
-    private static readonly string Program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ProductWindow.exe");
+    private static readonly string Program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ProductWindow.exe"), Script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "extract.js");
     private readonly LocalShop shop;
 
     public ProductWindowTests(LocalShop shop) { this.shop = shop; }
@@ -33,6 +37,16 @@ public class ProductWindowTests : IClassFixture<LocalShop>
         Assert.Equal(1, Run("", "not json").Key);
         Assert.Equal(1, Run("", "{\"url\":\"https://shop.example/\"}").Key);
         Assert.Equal(2, Run("", "{\"url\":\"http://shop.example/\",\"profile\":\"p\"}").Key);
+    }
+
+    [Fact]
+    public void SelfCheckNamesTheBrowserAndLooksForExtractScript()
+    {
+        KeyValuePair<int, string> found = Run("--self-check", "");
+        Assert.Equal(0, found.Key);
+        Assert.Matches(@"^WebView2 runtime: \d+\.\d+\.\d+\.\d+\s*$", found.Value);
+        File.Move(Script, Script + ".off");
+        try { Assert.Equal(3, Run("--self-check", "").Key); } finally { File.Move(Script + ".off", Script); }
     }
 
     [Fact]
@@ -58,6 +72,32 @@ public class ProductWindowTests : IClassFixture<LocalShop>
         window.Invoke(new Action(buttons[0].PerformClick));
         Until(window, () => address.Text == "https://shop.example/a");
         window.Invoke(new Action(window.Close));
+    }
+
+    [Fact]
+    public void CapturePrintsTheUnfoldedProductWithItsImages()
+    {
+        byte[] png = Picture(ImageFormat.Png), jpeg = Picture(ImageFormat.Jpeg);
+        shop.Add("/shirt.png", "image/png", png);
+        shop.Add("/shirt.jpg", "image/jpeg", jpeg);
+        shop.Add("/shirt.gif", "image/gif", Picture(ImageFormat.Gif));
+        shop.Add("/shirt", "<title>린넨 셔츠</title><details><summary style='height:100px'>상세정보</summary>소재: 린넨 100%</details><img src='shirt.gif'><img src='shirt.jpg'><img src='shirt.png'>");
+        ProductWindow window = Open("https://shop.example/shirt");
+        Button capture = Field<Button>(window, "capture");
+        Until(window, () => capture.Enabled);
+        window.Invoke(new Action(() => Click(Field<WebView2>(window, "view"), 20, 20)));
+        Thread.Sleep(1000);
+        StringWriter output = new StringWriter();
+        Console.SetOut(output);
+        window.Invoke(new Action(capture.PerformClick));
+        for (int i = 0; i < 300 && !window.IsDisposed; i++) Thread.Sleep(100);
+        Assert.True(window.IsDisposed);
+        var result = new JavaScriptSerializer { MaxJsonLength = 24000000 }.Deserialize<Dictionary<string, object>>(output.ToString());
+        Assert.Equal("린넨 셔츠", result["title"]);
+        Assert.Contains("소재: 린넨 100%", (string)result["text"]);
+        var images = ((ArrayList)result["images"]).Cast<Dictionary<string, object>>().Select(image => image["url"] + " " + image["data"]);
+        Assert.Equal(new List<string> { "https://shop.example/shirt.jpg data:image/jpeg;base64," + Convert.ToBase64String(jpeg), "https://shop.example/shirt.png data:image/png;base64," + Convert.ToBase64String(png) }, images.ToList());
+        Assert.StartsWith("data:image/png;base64,iVBORw0KGgo", (string)result["screenshot"]);
     }
 
     private static KeyValuePair<int, string> Run(string arguments, string line)
@@ -107,5 +147,15 @@ public class ProductWindowTests : IClassFixture<LocalShop>
     private static void Click(WebView2 view, int x, int y)
     {
         typeof(Control).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(view, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
+    }
+
+    private static byte[] Picture(ImageFormat format)
+    {
+        using (Bitmap bitmap = new Bitmap(4, 3))
+        using (MemoryStream stream = new MemoryStream())
+        {
+            bitmap.Save(stream, format);
+            return stream.ToArray();
+        }
     }
 }
