@@ -27,9 +27,7 @@ namespace Microsoft.Web.WebView2.Core
 
         private const string Chromium = "/usr/bin/chromium";
 
-        /// <summary>
-        /// From "Chromium 156.0.8078.149 built on …"; throws where there is no Chromium.
-        /// </summary>
+        // From "Chromium 156.0.8078.149 built on …"; throws where there is no Chromium.
         public static string GetAvailableBrowserVersionString(string browserExecutableFolder, object options)
         {
             var info = new ProcessStartInfo(Chromium, "--version") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
@@ -37,9 +35,8 @@ namespace Microsoft.Web.WebView2.Core
         }
 
         /// <summary>
-        /// Starts Chromium on userDataFolder. WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS, the setting the real
-        /// runtime reads, is added to its command line as it stands. The back-forward cache is off, so
-        /// going back loads the page again and raises the navigation events.
+        /// WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS joins Chromium's command line as it stands. Without the
+        /// back-forward cache, going back loads the page again.
         /// </summary>
         public static async Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder)
         {
@@ -112,9 +109,7 @@ namespace Microsoft.Web.WebView2.Core
 
         private Task Raise<T>(EventHandler<T> handler, T args) { handler?.Invoke(this, args); return Task.CompletedTask; }
 
-        /// <summary>
-        /// Runs work on the UI thread; a failure, such as a page closed meanwhile, is dropped.
-        /// </summary>
+        // Runs work on the UI thread; a failure, such as a page closed meanwhile, is dropped.
         private void Post(Func<Task> work) { ui.Post(async state => { try { await work(); } catch { } }, null); }
 
         private async Task CompletedAsync(bool success)
@@ -125,10 +120,17 @@ namespace Microsoft.Web.WebView2.Core
             await ShowAsync();
         }
 
+        // Asked of Chromium directly: PuppeteerSharp's screenshot hangs when the page navigates meanwhile.
+        private async Task<byte[]> ScreenshotAsync()
+        {
+            JsonElement? screenshot = await Page.Client.SendAsync("Page.captureScreenshot");
+            return Convert.FromBase64String(screenshot.Value.GetProperty("data").GetString());
+        }
+
         internal async Task ShowAsync()
         {
             Image old = view.BackgroundImage;
-            view.BackgroundImage = Image.FromStream(new MemoryStream(await Page.ScreenshotDataAsync()));
+            view.BackgroundImage = Image.FromStream(new MemoryStream(await ScreenshotAsync()));
             old?.Dispose();
         }
 
@@ -138,7 +140,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public async Task CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat imageFormat, Stream imageStream)
         {
-            byte[] png = await Page.ScreenshotDataAsync();
+            byte[] png = await ScreenshotAsync();
             await imageStream.WriteAsync(png, 0, png.Length);
         }
     }
@@ -194,8 +196,8 @@ namespace Microsoft.Web.WebView2.WinForms
         public void GoBack() { CoreWebView2.Input(page => page.GoBackAsync()); }
 
         /// <summary>
-        /// Opens the control's page, in a new incognito context when in-private mode is asked for.
-        /// Downloads are reported through DownloadStarting.
+        /// Opens the page, incognito when in-private. With the cache off, every load's images arrive as
+        /// responses.
         /// </summary>
         public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment, CoreWebView2ControllerOptions controllerOptions)
         {
@@ -204,6 +206,7 @@ namespace Microsoft.Web.WebView2.WinForms
             await page.SetViewportAsync(new ViewPortOptions { Width = Width, Height = Height });
             await page.Client.SendAsync("Browser.setDownloadBehavior", new Dictionary<string, object> { { "behavior", "allowAndName" }, { "downloadPath", Path.GetTempPath() }, { "eventsEnabled", true } });
             await page.SetRequestInterceptionAsync(true);
+            await page.SetCacheEnabledAsync(false);
             CoreWebView2 = new CoreWebView2(page, this);
         }
 
