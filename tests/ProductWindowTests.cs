@@ -92,7 +92,7 @@ public class ProductWindowTests : IClassFixture<LocalShop>
         window.Invoke(new Action(capture.PerformClick));
         for (int i = 0; i < 300 && !window.IsDisposed; i++) Thread.Sleep(100);
         Assert.True(window.IsDisposed);
-        var result = new JavaScriptSerializer { MaxJsonLength = 24000000 }.Deserialize<Dictionary<string, object>>(output.ToString());
+        var result = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(output.ToString());
         Assert.Equal("린넨 셔츠", result["title"]);
         Assert.Contains("소재: 린넨 100%", (string)result["text"]);
         var images = ((ArrayList)result["images"]).Cast<Dictionary<string, object>>().Select(image => image["url"] + " " + image["data"]);
