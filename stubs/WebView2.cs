@@ -127,7 +127,7 @@ namespace Microsoft.Web.WebView2.Core
             return Convert.FromBase64String(screenshot.Value.GetProperty("data").GetString());
         }
 
-        internal async Task ShowAsync()
+        private async Task ShowAsync()
         {
             Image old = view.BackgroundImage;
             view.BackgroundImage = Image.FromStream(new MemoryStream(await ScreenshotAsync()));
