@@ -76,15 +76,15 @@ namespace Microsoft.Web.WebView2.Core
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
 
         /// <summary>
-        /// page intercepts its requests; each main-frame document request, redirects included, waits
-        /// for NavigationStarting on the UI thread and goes on unless cancelled.
+        /// page intercepts its requests; other requests go on at once, while each main-frame document
+        /// request, redirects included, waits for NavigationStarting on the UI thread.
         /// </summary>
         internal CoreWebView2(IPage page, Control control)
         {
             Page = page; view = control;
             page.Request += (sender, e) =>
             {
-                if (!e.Request.IsNavigationRequest || e.Request.Frame != page.MainFrame) { Post(() => e.Request.ContinueAsync()); return; }
+                if (!MainDocument(e.Request)) { e.Request.ContinueAsync(); return; }
                 Post(() =>
                 {
                     var args = new CoreWebView2NavigationStartingEventArgs { Uri = e.Request.Url };
@@ -92,7 +92,7 @@ namespace Microsoft.Web.WebView2.Core
                     return args.Cancel ? e.Request.AbortAsync(RequestAbortErrorCode.Aborted) : e.Request.ContinueAsync();
                 });
             };
-            page.RequestFailed += (sender, e) => { if (e.Request.IsNavigationRequest && e.Request.Frame == page.MainFrame) Post(() => CompletedAsync(false)); };
+            page.RequestFailed += (sender, e) => { if (MainDocument(e.Request)) Post(() => CompletedAsync(false)); };
             page.Load += delegate { Post(() => CompletedAsync(!page.Url.StartsWith("chrome-error:"))); };
             page.Response += (sender, e) => Post(() => Raise(WebResourceResponseReceived, new CoreWebView2WebResourceResponseReceivedEventArgs { Request = new CoreWebView2WebResourceRequest { Uri = e.Response.Url }, Response = new CoreWebView2WebResourceResponseView { Response = e.Response } }));
             // A new window is announced by its opener; the popup itself is closed at once.
@@ -106,6 +106,8 @@ namespace Microsoft.Web.WebView2.Core
                 Post(() => { Raise(DownloadStarting, args); return args.Cancel ? page.Client.SendAsync("Browser.cancelDownload", new Dictionary<string, string> { { "guid", guid } }) : Task.CompletedTask; });
             };
         }
+
+        private bool MainDocument(IRequest request) { return request.IsNavigationRequest && request.Frame == Page.MainFrame; }
 
         private Task Raise<T>(EventHandler<T> handler, T args) { handler?.Invoke(this, args); return Task.CompletedTask; }
 
