@@ -2,9 +2,9 @@
  * Runs a private WebView2 window that opens a start URL read as one JSON line from standard input,
  * then prints one JSON object to standard output when the user captures a product. While pages
  * load, RememberImage copies small JPEG, PNG and WebP responses into an in-memory cache of data
- * URLs. NavigationStarting empties that cache and bumps navigationVersion. CaptureAsync runs
- * extract.js in the page, keeps at most twelve cached images the script lists, adds a PNG
- * screenshot, writes the result and closes the window, which ends Main.
+ * URLs. An accepted NavigationStarting empties that cache and bumps navigationVersion.
+ * CaptureAsync runs extract.js in the page, keeps at most twelve cached images the script lists,
+ * adds a PNG screenshot, writes the result and closes the window, which ends Main.
  */
 using System;
 using System.Collections.Generic;
@@ -181,10 +181,10 @@ internal class ProductWindow : Form
             view.CoreWebView2.PermissionRequested += delegate(object sender, CoreWebView2PermissionRequestedEventArgs e) { e.State = CoreWebView2PermissionState.Deny; };
             view.CoreWebView2.DownloadStarting += delegate(object sender, CoreWebView2DownloadStartingEventArgs e) { e.Cancel = true; };
             view.CoreWebView2.WebResourceResponseReceived += RememberImage;
-            // Also fires for redirects. Each start disables capture and clears images from the
-            // page being left.
-            view.CoreWebView2.NavigationStarting += delegate(object sender, CoreWebView2NavigationStartingEventArgs e) { e.Cancel = !Safe(e.Uri); capture.Enabled = false; navigationVersion++; imageCache.Clear(); imageBytes = 0; };
-            view.CoreWebView2.NavigationCompleted += delegate(object sender, CoreWebView2NavigationCompletedEventArgs e) { capture.Enabled = e.IsSuccess; address.Text = view.Source.AbsoluteUri; };
+            // Also fires for redirects. Each accepted start disables capture and clears images from
+            // the page being left; a refused one, which still completes unsuccessfully, keeps them.
+            view.CoreWebView2.NavigationStarting += delegate(object sender, CoreWebView2NavigationStartingEventArgs e) { e.Cancel = !Safe(e.Uri); if (e.Cancel) return; capture.Enabled = false; navigationVersion++; imageCache.Clear(); imageBytes = 0; };
+            view.CoreWebView2.NavigationCompleted += delegate(object sender, CoreWebView2NavigationCompletedEventArgs e) { capture.Enabled |= e.IsSuccess; address.Text = view.Source.AbsoluteUri; };
             // No new window ever opens. A user-initiated, accepted target loads in this view
             // instead.
             view.CoreWebView2.NewWindowRequested += delegate(object sender, CoreWebView2NewWindowRequestedEventArgs e) { e.Handled = true; if (e.IsUserInitiated && Safe(e.Uri)) view.CoreWebView2.Navigate(e.Uri); };

@@ -60,9 +60,9 @@ public class ProductWindowTests : IClassFixture<LocalShop>
         WebView2 view = Field<WebView2>(window, "view");
         Until(window, () => capture.Enabled);
         window.Invoke(new Action(() => Click(view, 50, 50)));
-        Until(window, () => !capture.Enabled);
         Thread.Sleep(2000);
         Assert.Equal("https://shop.example/a", window.Invoke(new Func<string>(() => view.Source.AbsoluteUri)));
+        Assert.True((bool)window.Invoke(new Func<bool>(() => capture.Enabled)));
 
         Button[] buttons = window.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().ToArray();
         window.Invoke(new Action(() => { address.Text = "http://shop.example/b"; buttons[1].PerformClick(); }));
