@@ -207,8 +207,7 @@ internal class ProductWindow : Form
             // The result comes back as JSON text, so the script must evaluate to an object with an
             // "imageUrls" array.
             string raw = await view.ExecuteScriptAsync(script);
-            string outerJson = raw;
-            var outer = json.Deserialize<Dictionary<string, object>>(outerJson);
+            var outer = json.Deserialize<Dictionary<string, object>>(raw);
             // Throwing when the page changed during the script sends control to the catch, which
             // restores the button.
             if (outer == null || sourceUrl != view.Source.AbsoluteUri) throw new Exception();
