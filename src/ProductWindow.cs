@@ -207,27 +207,27 @@ internal class ProductWindow : Form
             // The result comes back as JSON text, so the script must evaluate to an object with an
             // "imageUrls" array.
             string raw = await view.ExecuteScriptAsync(script);
-            var outer = json.Deserialize<Dictionary<string, object>>(raw);
+            var result = json.Deserialize<Dictionary<string, object>>(raw);
             // Throwing when the page changed during the script sends control to the catch, which
             // restores the button.
-            if (outer == null || sourceUrl != view.Source.AbsoluteUri) throw new Exception();
+            if (result == null || sourceUrl != view.Source.AbsoluteUri) throw new Exception();
             var selectedImages = new List<object>();
             // Follows the script's order and takes only URLs already cached, stopping at twelve.
-            foreach (object item in (System.Collections.IEnumerable)outer["imageUrls"])
+            foreach (object item in (System.Collections.IEnumerable)result["imageUrls"])
             {
                 string url = item as string; string data;
                 if (url != null && imageCache.TryGetValue(url, out data)) selectedImages.Add(new Dictionary<string, string>{{"url", url}, {"data", data}});
                 if (selectedImages.Count >= 12) break;
             }
-            outer["images"] = selectedImages;
+            result["images"] = selectedImages;
             using (MemoryStream output = new MemoryStream())
             {
                 await view.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, output);
                 if (output.Length > 6000000 || sourceUrl != view.Source.AbsoluteUri) throw new Exception();
-                outer["screenshot"] = "data:image/png;base64," + Convert.ToBase64String(output.ToArray());
+                result["screenshot"] = "data:image/png;base64," + Convert.ToBase64String(output.ToArray());
             }
             // Closing the form ends Application.Run, so exactly one JSON line is printed per run.
-            Console.WriteLine(json.Serialize(outer)); Console.Out.Flush(); Close();
+            Console.WriteLine(json.Serialize(result)); Console.Out.Flush(); Close();
         }
         catch { status.Text = "가져오지 못했습니다. 상세정보를 펼친 뒤 다시 눌러 주세요."; capturing = false; capture.Enabled = true; }
     }
